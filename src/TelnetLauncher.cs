@@ -108,9 +108,9 @@ namespace UsbLoaderTelenet
                 FlatStyle = FlatStyle.Flat, Font = new System.Drawing.Font("Consolas", 9f, System.Drawing.FontStyle.Bold)
             };
             btnOk.FlatAppearance.BorderColor = _green;
-            // Validate_ sets DialogResult only when the input is valid, so invalid input keeps the
+            // ValidateInput sets DialogResult only when the input is valid, so invalid input keeps the
             // dialog open and the values from the previous valid entry stay unchanged.
-            btnOk.Click += (s, e) => Validate_();
+            btnOk.Click += (s, e) => ValidateInput();
 
             var btnCancel = new Button
             {
@@ -127,7 +127,7 @@ namespace UsbLoaderTelenet
             Controls.AddRange(new Control[] { lblH, _txtHost, lblP, _txtPort, btnOk, btnCancel });
         }
 
-        private void Validate_()
+        private void ValidateInput()
         {
             if (string.IsNullOrWhiteSpace(_txtHost.Text)) { ShowError("Entrez un nom de serveur."); return; }
             // The port must parse as an integer from 1 to 65535; for example "0", "70000" and
